@@ -40,8 +40,7 @@ namespace SQLAccess
         //方法 連線
         public void Connect()
         {
-            // Each call makes a new connection and drops the reference to the previous one without
-            // closing it.
+            Close();
             conn = new SqlConnection();
             conn.ConnectionString = ConnStr;
             conn.Open();
@@ -56,6 +55,7 @@ namespace SQLAccess
             builder.Password = password ?? "";
             builder.InitialCatalog = database ?? "";
             ConnStr = builder.ConnectionString;
+            Close();
             conn = new SqlConnection();
             conn.ConnectionString = ConnStr;
             conn.Open();
@@ -93,9 +93,7 @@ namespace SQLAccess
             myCommand.CommandText = sql;
             myCommand.CommandType = CommandType.Text;
             myCommand.Connection = conn;
-            // The transaction covers only this one statement; if ExecuteNonQuery throws, Commit is
-            // skipped and the transaction is left open on the connection.
-            SqlTransaction trans = conn.BeginTransaction();
+            using SqlTransaction trans = conn.BeginTransaction();
             myCommand.Transaction = trans ;
             int i = myCommand.ExecuteNonQuery();
             trans.Commit();
@@ -118,7 +116,7 @@ namespace SQLAccess
         {
             // Fill opens conn itself if it is closed and restores it afterwards, so these methods
             // also work before Connect.
-            SqlDataAdapter myCommand = new SqlDataAdapter(sql, conn);
+            SqlDataAdapter myCommand = new SqlDataAdapter(sql, conn ?? new SqlConnection(ConnStr));
             DataSet ds = new DataSet();
             myCommand.Fill(ds);
             return ds;
@@ -126,7 +124,7 @@ namespace SQLAccess
         //方法 執行命令 For SELECT Statement
         public DataSet GetDataSet(string sql, string name)
         {
-            SqlDataAdapter myCommand = new SqlDataAdapter(sql, conn);
+            SqlDataAdapter myCommand = new SqlDataAdapter(sql, conn ?? new SqlConnection(ConnStr));
             DataSet ds = new DataSet();
             myCommand.Fill(ds, name);
             return ds;
@@ -134,7 +132,7 @@ namespace SQLAccess
         //方法 執行命令 For SELECT Statement
         public DataView GetDataView(string sql)
         {
-            SqlDataAdapter myCommand = new SqlDataAdapter(sql, conn);
+            SqlDataAdapter myCommand = new SqlDataAdapter(sql, conn ?? new SqlConnection(ConnStr));
             DataSet ds = new DataSet();
             myCommand.Fill(ds);
             // Tables[0] is the first result set; a statement that returns no rows set leaves no

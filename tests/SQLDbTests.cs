@@ -65,6 +65,8 @@ public class SQLDbTests
     {
         SQLDb db = Open("own");
         Assert.Equal(1, db.ExecCmdWithTransaction("DELETE FROM t WHERE id = 1"));
+        Assert.Throws<SqlException>(() => db.ExecCmdWithTransaction("DELETE FROM t; DELETE FROM x"));
+        Assert.Equal(1, db.ExecCommand("UPDATE t SET id = 0"));
         db.Close();
         Assert.Equal(1, Count(db));
     }
@@ -85,6 +87,7 @@ public class SQLDbTests
         SQLDb db = Open("dataset");
         Assert.Equal("b", db.GetDataSet("SELECT name FROM t WHERE id = 2", "n").Tables["n"].Rows[0][0]);
         Assert.Equal(2L, db.GetDataView("SELECT id FROM t")[1][0]);
+        Assert.Equal(2, Count(new SQLDb(db.ConnString)));
     }
 
     [Fact]
@@ -92,6 +95,9 @@ public class SQLDbTests
     {
         new SQLDb().Close();
         SQLDb db = Open("again");
+        SqlConnection first = db.GetConnection();
+        db.Connect();
+        Assert.Equal(ConnectionState.Closed, first.State);
         db.Close();
         Assert.Equal(ConnectionState.Closed, db.GetConnection().State);
         db.Connect();
