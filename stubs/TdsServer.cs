@@ -136,7 +136,6 @@ public class TdsServer
             reply.Write((byte)0xD1);
             for (int i = 0; i < row.Length; i++)
             {
-                byte[] text = Encoding.Unicode.GetBytes(FormattableString.Invariant($"{row[i]}"));
                 if (row[i] is DBNull)
                     reply.Write(kinds[i] < 4 ? new byte[1] : BitConverter.GetBytes(-1L));
                 else if (kinds[i] < 4)
@@ -146,6 +145,7 @@ public class TdsServer
                 }
                 else
                 {
+                    byte[] text = Encoding.Unicode.GetBytes(FormattableString.Invariant($"{row[i]}"));
                     reply.Write((long)text.Length);
                     reply.Write(text.Length);
                     reply.Write(text);
