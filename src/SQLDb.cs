@@ -108,8 +108,7 @@ namespace SQLAccess
             myCommand.Connection = conn;
             // The reader holds the connection busy until it is closed; without multiple active
             // result sets, other commands on conn fail until then.
-            SqlDataReader myReader = myCommand.ExecuteReader();
-            return myReader;
+            return myCommand.ExecuteReader();
         }
         //方法 執行命令 For SELECT Statement
         public DataSet GetDataSet(string sql)
@@ -137,8 +136,7 @@ namespace SQLAccess
             myCommand.Fill(ds);
             // Tables[0] is the first result set; a statement that returns no rows set leaves no
             // table and this index throws.
-            DataView dv = ds.Tables[0].DefaultView;
-            return dv;
+            return ds.Tables[0].DefaultView;
         }
         //方法//釋放物件
         public void Close()
